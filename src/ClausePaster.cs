@@ -171,8 +171,8 @@ namespace SottoVox
                 catch (Exception ex) { Log.Error($"Clause {piece.Number} was decoded but could not be delivered", ex); }
                 lock (_sync)
                 {
-                    // Only Direct counts as pasted; every other outcome is held.
-                    if (outcome == DeliveryOutcome.Direct) _pasted++;
+                    // Only Pasted counts as pasted; every other outcome is held.
+                    if (outcome == DeliveryOutcome.Pasted) _pasted++;
                     else _held++;
                 }
                 Log.Info($"Clause {piece.Number}: {text.Length} chars, {decodeSeconds:F2} s decode, {outcome}.");

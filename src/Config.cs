@@ -112,6 +112,14 @@ public sealed class Config
         }
     }
 
+    /// <summary>English fast mode decodes with the Parakeet ear.</summary>
+    [JsonIgnore]
+    public bool WantsParakeet => NormaliseAccuracyMode(AccuracyMode) == FastAccuracyMode;
+
+    /// <summary>Holds the Parakeet ear's model.onnx and tokens.txt.</summary>
+    [JsonIgnore]
+    public string ParakeetModelDirectory => Path.Combine(ModelsDirectory, "parakeet");
+
     [JsonIgnore]
     public string NoiseModelDirectory => Path.Combine(ModelsDirectory, "noise");
 

@@ -4,6 +4,24 @@ using System.Windows.Automation.Text;
 
 namespace SottoVox;
 
+public sealed class FieldRead
+{
+    /// <summary>DocumentRange text when available; ValuePattern only as a last resort.</summary>
+    public string Text { get; init; } = string.Empty;
+
+    public bool Ok { get; init; }
+
+    public bool FromSelection { get; init; }
+
+    public bool Private { get; init; }
+
+    public string Failure { get; init; } = string.Empty;
+
+    public string Where { get; init; } = string.Empty;
+
+    public long Millis { get; init; }
+}
+
 /// <summary>
 /// What is in the field the user just dictated into, read through Windows UI  Automation - the
 /// reverse of <see cref="TextInjector"/>, so the text is taken from the active application's own

@@ -52,7 +52,7 @@ public sealed class HotKeyWindow : NativeWindow, IDisposable
     {
         // A handle must exist before RegisterHotKey, because every registration is bound to this
         // window's handle.
-        CreateHandle(new CreateParams());
+        CreateHandle(new CreateParams { Caption = string.Empty });
 
         // Each spec falls back to Ctrl+Alt plus its own letter when it is blank or unusable, so
         // every action always gets some chord to try.
@@ -223,7 +223,7 @@ public sealed class HotKeyWindow : NativeWindow, IDisposable
 
         if (!string.IsNullOrWhiteSpace(spec))
         {
-            foreach (string raw in spec.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (string raw in spec.Split('+', StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()))
             {
                 if (raw.Equals("Ctrl", StringComparison.OrdinalIgnoreCase) ||
                     raw.Equals("Control", StringComparison.OrdinalIgnoreCase))

@@ -328,9 +328,9 @@ public sealed class ModelPackDownloader
 
                 long writtenForFile = existingLength;
 
-                await using (var remoteStream = await response.Content.ReadAsStreamAsync(cancellationToken)
+                using (var remoteStream = await response.Content.ReadAsStreamAsync(cancellationToken)
                     .ConfigureAwait(false))
-                await using (var localStream = new FileStream(
+                using (var localStream = new FileStream(
                     partPath,
                     append ? FileMode.Append : FileMode.Create,
                     FileAccess.Write,
@@ -440,7 +440,7 @@ public sealed class ModelPackDownloader
     private static async Task<string> ComputeSha256HexAsync(string path, CancellationToken cancellationToken)
     {
         using var sha = SHA256.Create();
-        await using var stream = new FileStream(
+        using var stream = new FileStream(
             path, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, useAsync: true);
         var hash = await sha.ComputeHashAsync(stream, cancellationToken).ConfigureAwait(false);
         // Lower-case hex; comparisons elsewhere ignore case anyway.

@@ -197,7 +197,7 @@ public sealed class StatusForm : Form
         {
             // Returning without calling base.WndProc keeps the default handling from activating
             // the window on a click.
-            m.Result = MA_NOACTIVATE;
+            m.Result = (nint)MA_NOACTIVATE;
             return;
         }
         base.WndProc(ref m);

@@ -140,7 +140,7 @@ public sealed class TranslationService : IDisposable
         lock (_sync)
         {
             // Indic source languages take their own route; this model only handles English.
-            DecodeRoute route = SpeechService.SelectDecodeRoute(_config.TranslationSourceLanguage, translateMode: true);
+            DecodeRoute route = SpeechService.SelectDecodeRoute(_config.TranslationSourceLanguage, logGuard: true);
             // The language route is checked on every call, before the cached processor, so an
             // Indic source language is refused even when a model is already loaded.
             if (route.UseIndicEar)
