@@ -62,7 +62,8 @@ internal sealed class TrayApplication : ApplicationContext
         _translation = new TranslationService(config);
         _voice = new KannadaVoice(config.ModelsDirectory, config.Threads, config.UseLegacyIndicTinyTts, config);
         _speak = new SpeakController(config, _voice, Bubble);
-        _store = new LearningStore(ResolveBesideApp(config.VocabularyFile), ResolveBesideApp("learning.txt"));
+        string vocabulary = ResolveBesideApp(config.VocabularyFile);
+        _store = new LearningStore(vocabulary, Path.Combine(Path.GetDirectoryName(vocabulary)!, "learning.txt"));
         _hotkeys = new HotKeyWindow(config);
         _tray = new NotifyIcon
         {
