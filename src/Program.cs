@@ -31,6 +31,7 @@ internal sealed class TrayApplication : ApplicationContext
     private const int PollMs = 100;
     private const int DoneHideMs = 1500;
     private const int MessageHideMs = 6000;
+    private const int MinClauseBytes = 8000;
     private static readonly TimeSpan TeachReadTimeout = TimeSpan.FromSeconds(3);
 
     private readonly Config _config;
@@ -120,7 +121,7 @@ internal sealed class TrayApplication : ApplicationContext
 
     // ---- Dictation (job 1) ------------------------------------------------------------------
 
-    private void ToggleDictation()
+    internal void ToggleDictation()
     {
         if (_stopping || _noteRecording)
         {
@@ -215,7 +216,8 @@ internal sealed class TrayApplication : ApplicationContext
             {
                 rest = whole;
             }
-            if (rest is not null)
+            // A tail under a quarter of a second is too short to decode.
+            if (rest is { Length: >= MinClauseBytes })
             {
                 paster.Enqueue(rest, ForegroundWindow());
             }
