@@ -549,6 +549,12 @@ internal sealed class TrayApplication : ApplicationContext
         _tray.Visible = false;
         _tray.Dispose();
         _status.Dispose();
+        ReleaseHotkeys();
+        base.ExitThreadCore();
+    }
+
+    private void ReleaseHotkeys()
+    {
         try
         {
             _hotkeys.Dispose();
@@ -556,10 +562,9 @@ internal sealed class TrayApplication : ApplicationContext
         catch (InvalidCastException ex)
         {
             // Mono's NativeWindow.DestroyHandle throws for a window it did not create as a form;
-            // the hotkeys were already released above it.
+            // the hotkeys were already released before it.
             Log.Warn("Hotkey window teardown: " + ex.Message);
         }
-        base.ExitThreadCore();
     }
 
     protected override void Dispose(bool disposing)
@@ -568,7 +573,7 @@ internal sealed class TrayApplication : ApplicationContext
         {
             _tray.Dispose();
             _status.Dispose();
-            _hotkeys.Dispose();
+            ReleaseHotkeys();
         }
         base.Dispose(disposing);
     }
