@@ -11,7 +11,6 @@ esac
 # Mono takes UIAutomationClient/UIAutomationTypes from beside the exe; user32 and winmm from LD_LIBRARY_PATH.
 cp "$here"/stubs/build/UIAutomationClient.dll "$here"/stubs/build/UIAutomationTypes.dll "$out"/
 export LD_LIBRARY_PATH="$here/stubs/build:$out:$out/runtimes/$rid${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-export MONO_IOMAP=all
 if [ -n "${DISPLAY:-}" ]; then
     exec mono "$out/SottoVox.exe"
 fi
