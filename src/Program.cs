@@ -115,6 +115,12 @@ internal sealed class TrayApplication : ApplicationContext
 
     private void Bubble(string text)
     {
+        // Read-aloud reports from its own thread; the tray icon belongs to the UI thread.
+        if (_status.InvokeRequired)
+        {
+            _status.BeginInvoke(() => Bubble(text));
+            return;
+        }
         Log.Info("bubble: " + text);
         _tray.ShowBalloonTip(MessageHideMs, "SottoVox", text, ToolTipIcon.Info);
     }
