@@ -140,7 +140,7 @@ internal sealed class TrayApplication : ApplicationContext
         }
         _speak.StopIfSpeaking("dictation started");
         _speak.BeginNewDictation();
-        _windowAtStart = ForegroundWindow();
+        _windowAtStart = GetForegroundWindow();
         _recorder.NoteMode = false;
         _recorder.ClauseMode = _config.ClausePaste;
         _recorder.ClauseApplication = ClausePolicy.Classify(ProcessName(_windowAtStart));
@@ -181,7 +181,7 @@ internal sealed class TrayApplication : ApplicationContext
         }
         if (!_noteRecording && _recorder.ClauseReady && _recorder.TakeClause() is { } clause)
         {
-            _paster?.Enqueue(clause, ForegroundWindow());
+            _paster?.Enqueue(clause, GetForegroundWindow());
         }
         bool silent = !_noteRecording && _config.SilenceStopMs > 0 && _recorder.SawVoice
             && _recorder.SilenceFor.TotalMilliseconds >= _config.SilenceStopMs;
@@ -225,7 +225,7 @@ internal sealed class TrayApplication : ApplicationContext
             // A tail under a quarter of a second is too short to decode.
             if (rest is { Length: >= MinClauseBytes })
             {
-                paster.Enqueue(rest, ForegroundWindow());
+                paster.Enqueue(rest, GetForegroundWindow());
             }
             paster.Close();
             await paster.DrainAsync();
@@ -289,7 +289,7 @@ internal sealed class TrayApplication : ApplicationContext
     /// </summary>
     private DeliveryOutcome Deliver(string text, nint window, bool newDictation)
     {
-        if (ForegroundWindow() != window)
+        if (GetForegroundWindow() != window)
         {
             Clipboard.SetText(text.Trim());
             Bubble("The window you spoke into lost focus, so the text is on the clipboard.");
@@ -334,7 +334,7 @@ internal sealed class TrayApplication : ApplicationContext
             return;
         }
         _speak.StopIfSpeaking("voice note started");
-        _windowAtStart = ForegroundWindow();
+        _windowAtStart = GetForegroundWindow();
         _recorder.NoteMode = true;
         _recorder.ClauseMode = false;
         _recorder.VadGate = null;
@@ -405,7 +405,7 @@ internal sealed class TrayApplication : ApplicationContext
 
     private async void TeachLastCorrection()
     {
-        nint window = ForegroundWindow();
+        nint window = GetForegroundWindow();
         CorrectionLearning.Outcome outcome = await TeachAsync(window, ProcessId(window), FieldReader.ReadFocused, TeachReadTimeout);
         Bubble(outcome.Sentence);
         Log.Info(outcome.LogLine);
@@ -522,8 +522,6 @@ internal sealed class TrayApplication : ApplicationContext
 
     [DllImport("user32.dll")]
     private static extern uint GetWindowThreadProcessId(nint hWnd, out uint processId);
-
-    private static nint ForegroundWindow() => GetForegroundWindow();
 
     private static int ProcessId(nint window)
     {

@@ -24,14 +24,14 @@ namespace System.Windows.Automation
         }
 
         /// <summary>Always an empty range: X gives no way to read another client's text.</summary>
-        public TextPatternRange DocumentRange => new TextPatternRange(this, string.Empty);
+        public TextPatternRange DocumentRange => new TextPatternRange(string.Empty);
 
         /// <summary>One range holding the X PRIMARY selection, or none when nothing is selected
         /// (or the owner does not answer within half a second).</summary>
         public TextPatternRange[] GetSelection()
         {
             string text = X11.ReadPrimary();
-            return text.Length == 0 ? new TextPatternRange[0] : new[] { new TextPatternRange(this, text) };
+            return text.Length == 0 ? new TextPatternRange[0] : new[] { new TextPatternRange(text) };
         }
     }
 
@@ -68,16 +68,12 @@ namespace System.Windows.Automation.Text
     /// <summary>A fixed piece of text, captured when the range was made.</summary>
     public class TextPatternRange
     {
-        private readonly TextPattern _pattern;
         private readonly string _text;
 
-        internal TextPatternRange(TextPattern pattern, string text)
+        internal TextPatternRange(string text)
         {
-            _pattern = pattern;
             _text = text;
         }
-
-        public TextPattern TextPattern => _pattern;
 
         /// <summary>The text, cut to maxLength characters; -1 means all of it, as on Windows.</summary>
         public string GetText(int maxLength)
