@@ -4,8 +4,9 @@
  * the calls SottoVox makes, using Xlib and XTest:
  *
  *   RegisterHotKey           - XGrabKey on the root window (also with NumLock/CapsLock);
- *                              a listener thread posts WM_HOTKEY to hWnd as a Mono
- *                              "_SWF_PostMessageAtom" ClientMessage. FALSE if the chord is taken.
+ *                              a listener thread ends the grab the press starts and posts WM_HOTKEY
+ *                              to hWnd as a Mono "_SWF_PostMessageAtom" ClientMessage. FALSE if
+ *                              the chord is taken.
  *   UnregisterHotKey         - XUngrabKey and forget the registration.
  *   SetWindowPos             - raises hWnd and its ancestors (move/size are ignored).
  *   GetForegroundWindow      - the X input focus window (0 for None/PointerRoot).
@@ -163,6 +164,10 @@ static void *listener(void *arg)
             XEvent ev;
             XNextEvent(hk_dpy, &ev);
             if (ev.type != KeyPress) continue;
+            /* A Windows hotkey holds no keyboard grab: end the one the key grab started, so keys
+               the program sends in answer reach the focused window. */
+            XUngrabKeyboard(hk_dpy, ev.xkey.time);
+            XFlush(hk_dpy);
             unsigned int mods = ev.xkey.state & CHORD_MASK;
             for (int i = 0; i < n_hotkeys; i++)
                 if (hotkeys[i].kc == ev.xkey.keycode && hotkeys[i].mods == mods && hotkeys[i].hwnd)
