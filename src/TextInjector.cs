@@ -12,7 +12,9 @@ public static class TextInjector
     private const uint INPUT_KEYBOARD = 1;
     private const uint KEYEVENTF_KEYUP = 0x0002;
     private const uint KEYEVENTF_UNICODE = 0x0004;
+    private const ushort VK_SHIFT = 0x10;
     private const ushort VK_CONTROL = 0x11;
+    private const ushort VK_MENU = 0x12;
     private const ushort VK_Z = 0x5A;
 
     [StructLayout(LayoutKind.Sequential)]
@@ -51,7 +53,8 @@ public static class TextInjector
     /// <summary>Types the text into whatever window has focus now.</summary>
     public static void Type(string text) => Send(UnicodeInputs(text));
 
-    /// <summary>Sends Ctrl+Z to the focused window.</summary>
+    /// <summary>Sends Ctrl+Z to the focused window, first letting go of the Shift and Alt that the
+    /// undo hotkey itself may still hold down, so the window does not see Ctrl+Shift+Z.</summary>
     public static void Undo() => Send(UndoInputs());
 
     internal static INPUT[] UnicodeInputs(string text)
@@ -67,6 +70,8 @@ public static class TextInjector
 
     internal static INPUT[] UndoInputs() =>
     [
+        Key(VK_SHIFT, 0, KEYEVENTF_KEYUP),
+        Key(VK_MENU, 0, KEYEVENTF_KEYUP),
         Key(VK_CONTROL, 0, 0),
         Key(VK_Z, 0, 0),
         Key(VK_Z, 0, KEYEVENTF_KEYUP),
