@@ -314,8 +314,9 @@ namespace SottoVox
                         for (int i = 0; i + 1 < e.BytesRecorded; i += 2)
                         {
                             short s = (short)(e.Buffer[i] | (e.Buffer[i + 1] << 8));
-                            // Dividing by 32768 maps a sample into 0 to 1; -32768 gives exactly 1.
-                            float a = Math.Abs(s) / 32768f;
+                            // Dividing by 32768 maps a sample into 0 to 1; -32768 gives exactly 1, taken as
+                            // an int because the short has no +32768.
+                            float a = Math.Abs((int)s) / 32768f;
                             if (a > peak) peak = a;
                         }
                         _pcmStream?.Write(e.Buffer, 0, e.BytesRecorded);

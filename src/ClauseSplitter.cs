@@ -315,7 +315,8 @@ public sealed class ClauseSplitter
         for (int at = offset; at + 1 < end; at += 2)
         {
             short sample = (short)(buffer[at] | (buffer[at + 1] << 8));
-            float value = Math.Abs(sample) / 32768f;
+            // As an int, so that -32768 gives 1 instead of overflowing the short.
+            float value = Math.Abs((int)sample) / 32768f;
             if (value > peak)
             {
                 peak = value;

@@ -516,8 +516,12 @@ public sealed class IndicBpeTokenizer
     /// </summary>
     private void Merge(string word, List<int> ids)
     {
-        // The word is split into UTF-16 chars, one starting symbol each.
-        int length = word.Length;
+        // The word is split into characters, one starting symbol each; a surrogate pair is one
+        // character.
+        var chars = new List<string>(word.Length);
+        for (int at = 0; at < word.Length; at += chars[^1].Length)
+            chars.Add(char.IsSurrogatePair(word, at) ? word.Substring(at, 2) : word[at].ToString());
+        int length = chars.Count;
         if (length == 0) return;
 
         // Symbols hold the current merged pieces; merged pairs shift left.
@@ -525,7 +529,7 @@ public sealed class IndicBpeTokenizer
         var tokenIds = new int?[length];
         for (int i = 0; i < length; i++)
         {
-            symbols[i] = word[i].ToString();
+            symbols[i] = chars[i];
             // A char missing from the vocabulary has a null id, so it can never take part in a
             // merge.
             tokenIds[i] = _vocab.TryGetValue(symbols[i]!, out int id) ? id : (int?)null;

@@ -32,8 +32,8 @@ public sealed class IndicDictationEngine : IDictationEngine, IDisposable
             // Example: 480,000 samples at 16000 Hz gives 30 s.
             double seconds = audio.Length / (double)sampleRate;
             // The window count is used only for the log line. The decode call does its own
-            // windowing.
-            int windows = IndicEar.WindowsFor(audio.Length);
+            // windowing, on the samples resampled to 16 kHz, so they are counted the same way.
+            int windows = IndicEar.WindowsFor((int)Math.Round((double)audio.Length * IndicFeatures.SampleRate / sampleRate));
             System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
             string result = _ear.TranscribeAudio(audio, sampleRate);
             sw.Stop();

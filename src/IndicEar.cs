@@ -49,7 +49,7 @@ public sealed class IndicEar : IDisposable
 
         // With no thread count given, intra-op threads are capped at 4 or the processor count,
         // whichever is smaller.
-        var options = new SessionOptions { IntraOpNumThreads = threads > 0 ? threads : Math.Min(4, Environment.ProcessorCount), InterOpNumThreads = 1 };
+        using var options = new SessionOptions { IntraOpNumThreads = threads > 0 ? threads : Math.Min(4, Environment.ProcessorCount), InterOpNumThreads = 1 };
         session = new InferenceSession(modelPath, options);
 
         // The model is checked for both inputs and their element types here, so a wrong model

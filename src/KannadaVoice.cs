@@ -337,7 +337,7 @@ public sealed class KannadaVoice : IDisposable
         // already set but _session stays null, so the next call reloads everything.
         _tokens = LoadTokens(tokensPath, entry.DefaultBlankId, out _blankId);
 
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             IntraOpNumThreads = _threads,
             InterOpNumThreads = 1,

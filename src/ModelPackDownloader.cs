@@ -126,7 +126,7 @@ public sealed class ModelPackDownloader
                 {
                     var existingHash = await ComputeSha256HexAsync(finalPath, cancellationToken)
                         .ConfigureAwait(false);
-                    if (existingHash.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
+                    if (existingHash.Equals(file.Sha256!.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         completedBeforeCurrent += file.Bytes;
                         progress?.Report(new PackDownloadProgress(
@@ -364,7 +364,7 @@ public sealed class ModelPackDownloader
                 var actualHash = await ComputeSha256HexAsync(partPath, cancellationToken)
                     .ConfigureAwait(false);
 
-                if (actualHash.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
+                if (actualHash.Equals(file.Sha256!.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     // The file only reaches its final name after its hash matches, so a file under
                     // the final name has always been verified once, and the existence check in

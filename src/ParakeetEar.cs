@@ -30,7 +30,7 @@ public sealed class ParakeetEar : IDisposable
 
         (_tokens, _blank) = LoadTokens(tokensPath);
 
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             IntraOpNumThreads = threads > 0 ? threads : Math.Min(4, Environment.ProcessorCount),
             InterOpNumThreads = 1,

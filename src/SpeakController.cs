@@ -246,8 +246,10 @@ public sealed class SpeakController : IDisposable
             cts = new CancellationTokenSource();
             _cts = cts;
             // The task is created under the lock so _cts, _generation and _activeTask always
-            // belong to the same run.
-            _activeTask = Task.Run(() => RunSpeak(text, targetLang, voiceLang, voice, gen, cts.Token));
+            // belong to the same run. The token is taken here, since a stop may dispose cts
+            // before the task begins.
+            CancellationToken token = cts.Token;
+            _activeTask = Task.Run(() => RunSpeak(text, targetLang, voiceLang, voice, gen, token));
         }
     }
 
@@ -391,6 +393,7 @@ public sealed class SpeakController : IDisposable
     public void Dispose()
     {
         CancellationTokenSource? oldCts = null;
+        Task? activeTask;
         lock (_sync)
         {
             if (_disposed) return;
@@ -399,14 +402,17 @@ public sealed class SpeakController : IDisposable
             _generation++;
             oldCts = _cts;
             _cts = null;
+            activeTask = _activeTask;
         }
         if (oldCts != null)
         {
             try { oldCts.Cancel(); } catch { }
             try { oldCts.Dispose(); } catch { }
         }
-        // The controller disposes the voice it was given, so callers must not use that voice
-        // afterwards.
+        // Synthesis cannot be stopped partway, so a running read is waited for before the voice
+        // it uses goes. The controller disposes the voice it was given, so callers must not use
+        // that voice afterwards.
+        try { activeTask?.Wait(); } catch { }
         _voice.Dispose();
     }
 }

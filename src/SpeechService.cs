@@ -80,7 +80,9 @@ namespace SottoVox
         // startup, survives every engine and language switch, disposed on Dispose.
         public VadGate? VadGate => _vadGate;
         public string EngineName =>
-            _indic == null ? "whisper " + Path.GetFileName(ModelFilePath) : _indic.EngineName;
+            _indic != null ? _indic.EngineName
+            : _parakeet != null && _config.WantsParakeet ? "parakeet"
+            : "whisper " + Path.GetFileName(ModelFilePath);
         /// <summary>
         /// This is read without the lock for the cheap early checks. The checks that decide are
         /// repeated under _switchSync.
@@ -211,8 +213,9 @@ namespace SottoVox
         {
             bool indic = _indic != null;
             bool parakeet = _parakeet != null;
-            // Parakeet is checked first because EarShortName only tells Indic from whisper.
-            string earName = !IsReady ? "none" : parakeet ? "parakeet" : EarShortName(_indic, Language);
+            // Parakeet is named only where TranscribeAsync would use it, because EarShortName only
+            // tells Indic from whisper.
+            string earName = !IsReady ? "none" : parakeet && !indic && _config.WantsParakeet ? "parakeet" : EarShortName(_indic, Language);
             string model = ModelFileName(ModelFilePath);
             Log.Info($"EAR: {earName} | model={model} | language={Language} | indic={(indic ? "true" : "false")}"
                 + (parakeet ? " | fastEar=parakeet" : ""));
@@ -497,10 +500,11 @@ namespace SottoVox
                         return LanguageSwitchResult.Refused(target, detail);
                     }
 
-                    // Going to Indic releases only the whisper pair. _parakeet stays loaded, and
-                    // the Indic route is checked before it in TranscribeAsync.
+                    // Going to Indic releases the whisper pair and any previous Indic ear. _parakeet
+                    // stays loaded, and the Indic route is checked before it in TranscribeAsync.
                     WhisperProcessor? oldProcessor = _processor;
                     WhisperFactory? oldFactory = _factory;
+                    IndicDictationEngine? previousIndic = _indic;
                     _factory = null;
                     _processor = null;
                     _indic = indic;
@@ -511,6 +515,7 @@ namespace SottoVox
 
                     try { oldProcessor?.Dispose(); } catch (Exception ex) { Log.Warn("old processor dispose failed: " + ex.Message); }
                     try { oldFactory?.Dispose(); } catch (Exception ex) { Log.Warn("old factory dispose failed: " + ex.Message); }
+                    try { previousIndic?.Dispose(); } catch (Exception ex) { Log.Warn("old ear dispose failed: " + ex.Message); }
 
                     Log.Info($"Dictation language switched to {Config.LanguageName(route.Language)} " +
                              $"({indic.EngineName}, loaded in {indicLoadMs} ms; whisper was released).");
@@ -629,7 +634,7 @@ namespace SottoVox
                 }
 
                 DecodeRoute route = SelectDecodeRoute(activeLanguage);
-                string earName = parakeet != null ? "parakeet" : EarShortName(indic, activeLanguage);
+                string earName = !route.UseIndicEar && parakeet != null && _config.WantsParakeet ? "parakeet" : EarShortName(indic, activeLanguage);
                 // This also checks the configured language, which may say English while the
                 // snapshot holds an Indic one.
                 if (indic != null &&
@@ -718,10 +723,11 @@ namespace SottoVox
 
             // Cheap early deferral (no lock needed): one rebuild per dictation,
             // applied between dictations only. The transcription task re-checks
-            // the flag after its own count drops.
+            // the flag after its own count drops; the flag is raised before the
+            // check, so a transcription that finishes in between still sees it.
+            Interlocked.Exchange(ref _vocabularyReloadPending, 1);
             if (IsTranscribing)
             {
-                Volatile.Write(ref _vocabularyReloadPending, 1);
                 Log.Info($"Vocabulary reload deferred ({why}): a transcription is running. It is applied as soon as the last one finishes.");
                 return false;
             }
@@ -809,6 +815,9 @@ namespace SottoVox
                     kept.Add(term);
                     length += term.Length + 2;
                 }
+                // A first term over the cap leaves no terms, so the model builds without a prompt.
+                if (kept.Count == 0)
+                    return null;
                 return "Terms used in this dictation: " + string.Join(", ", kept) + ".";
             }
             catch (Exception ex)

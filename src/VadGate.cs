@@ -56,7 +56,7 @@ public sealed class VadGate : IDisposable
 
         // Single-threaded inference; calls are also serialized by _runSync, so one session is
         // shared by batch and stream use.
-        var options = new SessionOptions { IntraOpNumThreads = 1, InterOpNumThreads = 1 };
+        using var options = new SessionOptions { IntraOpNumThreads = 1, InterOpNumThreads = 1 };
         _session = new InferenceSession(modelPath, options);
         // Reject models whose input names differ, because every run binds tensors by these three
         // names.
@@ -260,8 +260,8 @@ public sealed class VadGate : IDisposable
                 int size = BitConverter.ToInt32(wav, offset + 4);
                 offset += 8;
                 // A negative or overlong chunk size is clamped to the remaining bytes instead of
-                // failing.
-                if (size < 0 || offset + size > wav.Length) size = Math.Max(0, wav.Length - offset);
+                // failing; it is compared with what remains, since offset + size can overflow.
+                if (size < 0 || size > wav.Length - offset) size = Math.Max(0, wav.Length - offset);
                 if (id == "fmt " && size >= 16)
                 {
                     audioFormat = BitConverter.ToInt16(wav, offset);

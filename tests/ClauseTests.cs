@@ -19,11 +19,13 @@ public class ClauseSplitterTests
 
     private static void Append(ClauseSplitter splitter, byte[] pcm, float peak) => splitter.Append(pcm, pcm.Length, peak);
 
-    [Fact]
-    public void CutsAtPauseAfterEnoughSpeechKeepingTheQuietTail()
+    [Theory]
+    [InlineData(16000)]
+    [InlineData(short.MinValue)] // clipped speech
+    public void CutsAtPauseAfterEnoughSpeechKeepingTheQuietTail(short amplitude)
     {
         var splitter = new ClauseSplitter();
-        Append(splitter, Pcm(1500, 16000), Loud);
+        Append(splitter, Pcm(1500, amplitude), Loud);
         Append(splitter, Pcm(440, 0), 0f);
         Assert.False(splitter.CutReady);
         Append(splitter, Pcm(10, 0), 0f);

@@ -70,7 +70,7 @@ public class IndicBpeTokenizerTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // Ids: <s> 0, <pad> 1, </s> 2, <unk> 3, ▁ 4, a 5, b 6, c 7, ab 8, bc 9, ▁ab 10, ▁c 11;
+    // Ids: <s> 0, <pad> 1, </s> 2, <unk> 3, ▁ 4, a 5, b 6, c 7, ab 8, bc 9, ▁ab 10, ▁c 11, 😀 12;
     // added "##" 30 and "###" 31 (not special). Merges: rank 0 b+c, rank 1 a+b.
     // The charsmap is a one-unit trie with no leaves, so normalisation changes nothing.
     const string Json = """
@@ -85,7 +85,7 @@ public class IndicBpeTokenizerTests : IDisposable
       "pre_tokenizer": {"type": "Metaspace"},
       "model": {"type": "BPE",
         "vocab": {"<s>": 0, "<pad>": 1, "</s>": 2, "<unk>": 3, "▁": 4, "a": 5, "b": 6, "c": 7,
-                  "ab": 8, "bc": 9, "▁ab": 10, "▁c": 11},
+                  "ab": 8, "bc": 9, "▁ab": 10, "▁c": 11, "😀": 12},
         "merges": [["b", "c"], ["a", "b"]]}
     }
     """;
@@ -102,6 +102,13 @@ public class IndicBpeTokenizerTests : IDisposable
     {
         // a+b comes first in the word but b+c has the lower rank: "▁abc" is ▁ a bc, not ▁ ab c.
         Assert.Equal(new[] { 4, 5, 9, 2 }, Load(Json).Encode("abc"));
+    }
+
+    [Fact]
+    public void Encode_KeepsACharacterOutsideTheBmpWhole()
+    {
+        // The emoji is two UTF-16 units but one vocabulary symbol.
+        Assert.Equal(new[] { 4, 5, 12, 2 }, Load(Json).Encode("a😀"));
     }
 
     [Fact]

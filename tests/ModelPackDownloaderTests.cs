@@ -90,7 +90,8 @@ public class ModelPackDownloaderTests : IDisposable
         new Random(3).NextBytes(b);
         _served["/root/packs/tiny/v1/a.bin"] = a;
         _served["/root/packs/tiny/v1/b%20c.onnx"] = b;
-        ServeManifest(("a.bin", a.Length, Sha(a)), ("b c.onnx", b.Length, Sha(b).ToUpperInvariant()));
+        // The second hash has the surrounding spaces the manifest check allows.
+        ServeManifest(("a.bin", a.Length, Sha(a)), ("b c.onnx", b.Length, " " + Sha(b).ToUpperInvariant() + " "));
         var progress = new Recorder();
 
         await Download(progress);

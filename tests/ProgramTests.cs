@@ -32,8 +32,8 @@ public sealed class ProgramTests : OnnxTempDir
     {
         WriteLengthEar();
         string mic = P("mic.wav");
-        // 0.3 s quiet, a 2 s tone, 1 s pause (a clause cut), a 4.5 s tone, 0.5 s quiet.
-        File.WriteAllBytes(mic, Wav(Quiet(0.3), Tone(2.0), Quiet(1.0), Tone(4.5), Quiet(0.5)));
+        // 0.3 s quiet, a 2 s tone, 1 s pause (a clause cut), a 4.5 s tone clipped to full scale, 0.5 s quiet.
+        File.WriteAllBytes(mic, Wav(Quiet(0.3), Tone(2.0), Quiet(1.0), Tone(4.5, amplitude: 40000), Quiet(0.5)));
         Environment.SetEnvironmentVariable("SOTTOVOX_MIC", mic);
         try
         {
@@ -233,8 +233,8 @@ public sealed class ProgramTests : OnnxTempDir
 
     private static short[] Quiet(double seconds) => new short[(int)(seconds * 16000)];
 
-    private static short[] Tone(double seconds) =>
-        Enumerable.Range(0, (int)(seconds * 16000)).Select(i => (short)(10000 * Math.Sin(2 * Math.PI * 300 * i / 16000))).ToArray();
+    private static short[] Tone(double seconds, double amplitude = 10000) =>
+        Enumerable.Range(0, (int)(seconds * 16000)).Select(i => (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, amplitude * Math.Sin(2 * Math.PI * 300 * i / 16000)))).ToArray();
 
     private static byte[] Pcm(params short[][] parts)
     {

@@ -86,4 +86,24 @@ public class SpeechServiceTests : IDisposable
         Assert.Equal("en", _service.Language);
         Assert.False(_service.IsIndicActive);
     }
+
+    [Fact]
+    public async Task SwitchLanguageAsync_FromOneIndicEarToAnother_ReleasesTheFirst()
+    {
+        foreach (string code in new[] { "kn", "hi" })
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(_dir, "indic", code)).FullName;
+            TinyOnnx.WriteParakeetLike(Path.Combine(folder, "model.onnx"), new float[] { 1, 0, 0 });
+            File.WriteAllText(Path.Combine(folder, "vocab.json"), "[\"▁ಕ\",\"ನ\"]");
+        }
+        Assert.True((await _service.SwitchLanguageAsync("kn")).Ok);
+        var kannada = (IndicDictationEngine)typeof(SpeechService)
+            .GetField("_indic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(_service)!;
+        byte[] wav = VadGate.BuildWavStream(new byte[16000]).ToArray();
+        Assert.Equal("ಕ", await kannada.TranscribeAsync(new MemoryStream(wav)));
+
+        Assert.True((await _service.SwitchLanguageAsync("hi")).Ok);
+        // The Kannada ear's session is gone, so it decodes no more.
+        await Assert.ThrowsAnyAsync<Exception>(() => kannada.TranscribeAsync(new MemoryStream(wav)));
+    }
 }

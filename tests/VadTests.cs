@@ -137,6 +137,8 @@ public class VadTests
         Assert.False(Extract(24, BitConverter.GetBytes(8000)));
         Assert.False(Extract(22, BitConverter.GetBytes((short)2)));
         Assert.False(Extract(34, BitConverter.GetBytes((short)8)));
+        // A fmt chunk size at 16 that runs far past the end.
+        Assert.False(Extract(16, BitConverter.GetBytes(int.MaxValue)));
     }
 
     [Fact]
