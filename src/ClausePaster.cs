@@ -80,8 +80,9 @@ namespace SottoVox
                 _enqueued++;
                 var number = _enqueued;
                 _queue.Enqueue(new Piece(pcm, windowAtCut, number));
-                // A new clause clears the idle signal so a later DrainAsync waits for it as well.
-                _idle = null;
+                // A new clause clears a completed idle signal so a later DrainAsync waits for it as
+                // well; one still pending is kept, and is signalled once this clause is done too.
+                if (_idle is { Task.IsCompleted: true }) _idle = null;
                 // At most one worker exists at a time; that single thread is what keeps delivery
                 // in cut order.
                 if (_worker == null)

@@ -445,16 +445,19 @@ public sealed class Config
         {
             string badPath = path + ".bad";
             Log.Error($"Malformed config at {path}; backing up to {badPath} and continuing with defaults", ex);
+            bool backedUp = false;
             try
             {
                 File.Copy(path, badPath, overwrite: true);
+                backedUp = true;
             }
             catch (Exception backupEx)
             {
                 Log.Error($"Failed to copy malformed config to {badPath}", backupEx);
             }
             var defaults = new Config();
-            defaults.Save();
+            // Without a backup the file is left as it is, so its settings are not lost.
+            if (backedUp) defaults.Save();
             return defaults;
         }
     }

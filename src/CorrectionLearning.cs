@@ -102,11 +102,11 @@ public static class CorrectionLearning
                 promptBefore = result.PromptCharsBefore;
                 promptAfter = result.PromptCharsAfter;
             }
-            // A failed write stops the loop. Pairs taught before it stay written, and Pairs counts
-            // the failed one too.
+            // A failed write stops the loop. Pairs taught before it stay written, so their
+            // promotions still ask for a reload, and Pairs counts the failed one too.
             if (result.Kind == "failed")
             {
-                return new Outcome { Ok = false, Sentence = string.Format(WriteFailureSentence, result.Reason ?? "unknown error") + ".", Pairs = results.Count, Promoted = promoted, LogLine = $"teach: write failed after {results.Count} pair(s): {result.Reason}" };
+                return new Outcome { Ok = false, Sentence = string.Format(WriteFailureSentence, result.Reason ?? "unknown error") + ".", Pairs = results.Count, Promoted = promoted, NeedsVocabularyReload = promoted > 0, LogLine = $"teach: write failed after {results.Count} pair(s): {result.Reason}" };
             }
         }
         string sentence = Compose(results);
@@ -145,8 +145,8 @@ public static class CorrectionLearning
             if (shown >= 3)
             {
                 // With five results and none skipped, three are named and this piece reads "2
-                // more".
-                pieces.Add($"{results.Count - shown} more");
+                // more"; skipped results are not counted in it.
+                pieces.Add($"{results.Count(r => r.Pair is not null && r.Kind != "rejected") - shown} more");
                 break;
             }
             string how = result.Kind switch

@@ -54,8 +54,10 @@ public static class DictationCorpus
                 {
                     lock (Gate)
                     {
-                        // The flag is cleared under the same lock, so the next Enqueue starts a
+                        // A clip queued since the empty check keeps this worker going; otherwise
+                        // the flag is cleared under the same lock, so the next Enqueue starts a
                         // fresh worker.
+                        if (!Queue.IsEmpty) continue;
                         _workerStarted = false;
                     }
                     return;

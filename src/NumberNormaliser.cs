@@ -268,7 +268,9 @@ public static class NumberNormaliser
         string word, LanguageTable table, out WordKind kind, out long value)
     {
         // Lookup order sets precedence when a word appears in several sections: multipliers first,
-        // then hundreds, numbers and tens stems.
+        // then hundreds, numbers and tens stems. The tables are lower case, and a sentence may
+        // start with a capital.
+        word = word.ToLowerInvariant();
         if (table.Multipliers.TryGetValue(word, out value)) { kind = WordKind.Multiplier; return true; }
         if (table.Hundreds.TryGetValue(word, out value)) { kind = WordKind.FusedHundred; return true; }
         if (table.Numbers.TryGetValue(word, out value)) { kind = WordKind.Number; return true; }

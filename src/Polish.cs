@@ -143,11 +143,9 @@ public static class Polish
             }
             if (hit == null) { output.Add(tokens[i]); i++; continue; }
 
-            // When the match ends the utterance, carry the terminator of the
-            // last replaced word onto the result.
-            var trailing = (i + hit.Wrong.Length == tokens.Count)
-                ? TrailingPunctuation(tokens[i + hit.Wrong.Length - 1])
-                : "";
+            // Carry the terminator of the last replaced word onto the result,
+            // so a sentence end inside the utterance stays one.
+            var trailing = TrailingPunctuation(tokens[i + hit.Wrong.Length - 1]);
 
             for (int k = 0; k < hit.Right.Length; k++)
             {

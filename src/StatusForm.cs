@@ -149,7 +149,7 @@ public sealed class StatusForm : Form
     {
         // A zero-sized client area returns before any region is built, leaving the current Region
         // as it is.
-        var path = new GraphicsPath();
+        using var path = new GraphicsPath();
         var bounds = ClientRectangle;
         if (bounds.Width <= 0 || bounds.Height <= 0)
         {
@@ -257,8 +257,8 @@ public sealed class StatusForm : Form
         }
         else
         {
-            // Unknown state name — fall back to the text badge.
-            ShowStatus("", autoHideMs, isError);
+            // Unknown state name — fall back to the text badge, naming the state.
+            ShowStatus(state, autoHideMs, isError);
             return;
         }
         PositionInCorner();
@@ -394,6 +394,12 @@ public sealed class StatusForm : Form
         if (disposing)
         {
             _hideTimer.Dispose();
+            _animTimer.Dispose();
+            _tip.Dispose();
+            // The PictureBox does not dispose its image, so it is taken first and disposed after.
+            var glyphImage = _glyph.Image;
+            _glyph.Dispose();
+            glyphImage?.Dispose();
             _label.Dispose();
             _labelBold.Dispose();
             _labelItalic.Dispose();

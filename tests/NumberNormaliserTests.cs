@@ -18,6 +18,10 @@ public class NumberNormaliserTests
         Assert.Equal("bylo jich 2250", NumberNormaliser.Apply("bylo jich dva tisíce dvě stě padesát", "cs"));
 
     [Fact]
+    public void CapitalisedFirstWordStillStartsTheRun() =>
+        Assert.Equal("250 korun", NumberNormaliser.Apply("Dvě stě padesát korun", "cs"));
+
+    [Fact]
     public void NumberBeforeUnitWordIsRewritten() =>
         Assert.Equal("13 milimetrů", NumberNormaliser.Apply("třináct milimetrů", "cs"));
 

@@ -63,11 +63,14 @@ public sealed class ProgramTests : OnnxTempDir
         {
             var paster = new ClausePaster(Field<StatusForm>(app, "_status"), app.DecodeClause, app.DeliverClause, _ => { });
             paster.Enqueue(Pcm(Tone(2.0)), IntPtr.Zero);
+            // Asked while the first clause waits for this (the UI) thread: it waits for the later ones too.
+            Task early = paster.DrainAsync();
             // Under a quarter of a second: SpeechService refuses it.
             paster.Enqueue(Pcm(Tone(0.1)), IntPtr.Zero);
             paster.Enqueue(Pcm(Tone(4.5)), IntPtr.Zero);
             paster.Close();
             Wait(paster.DrainAsync());
+            Assert.True(early.IsCompleted);
             Assert.Equal((2, 1), (paster.PastedCount, paster.HeldCount));
             Assert.Equal("One Two", Field<DeliveryRecord>(app, "_record").Text);
         });

@@ -51,6 +51,8 @@ public class PolishTests
     {
         // "goo." matches "goo" by its bare form; the match ends the utterance, so "!" carries over.
         Assert.Equal("It is getting too empty!", Polish.Apply("it is getting goo. Empty!"));
+        // Mid-utterance too, so the next sentence still starts with a capital.
+        Assert.Equal("Getting too empty. So it goes", Polish.Apply("getting goo empty. so it goes"));
     }
 
     [Fact]
