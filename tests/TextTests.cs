@@ -147,6 +147,13 @@ public class DictationCorpusTests : IDisposable
 
     string Index => Path.Combine(_dir, "index.jsonl");
 
+    // Polled with write sharing: under Mono a plain read would make the worker's append fail.
+    string[] IndexLines()
+    {
+        using var reader = new StreamReader(new FileStream(Index, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+        return reader.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+    }
+
     static void WaitFor(Func<bool> done)
     {
         bool Safe() { try { return done(); } catch (IOException) { return false; } }
@@ -162,7 +169,7 @@ public class DictationCorpusTests : IDisposable
         DictationCorpus.Enqueue(_dir, 100, Array.Empty<byte>(), "text", "en");
         DictationCorpus.Enqueue(_dir, 100, wav, "  ", "en");
         DictationCorpus.Enqueue(_dir, 100, wav, "hello", "kn");
-        WaitFor(() => File.ReadAllLines(Index) is [var only] && only != "not json");
+        WaitFor(() => IndexLines() is [var only] && only != "not json");
 
         var clip = Assert.Single(Directory.GetFiles(_dir, "*.wav"));
         Assert.Matches(new Regex(@"^\d{8}-\d{6}-\d{3}-\d{3,}\.wav$"), Path.GetFileName(clip));
@@ -191,7 +198,7 @@ public class DictationCorpusTests : IDisposable
 
         // 1.2 MB + the new clip is over the 1 MB cap; deleting the oldest brings it under.
         DictationCorpus.Enqueue(_dir, 1, new byte[100], "hi", "en");
-        WaitFor(() => !File.Exists(old2) && File.ReadAllLines(Index).Length == 2);
+        WaitFor(() => !File.Exists(old2) && IndexLines().Length == 2);
 
         Assert.True(File.Exists(old1));
         Assert.Equal(2, Directory.GetFiles(_dir, "*.wav").Length);
