@@ -120,11 +120,11 @@ namespace SottoVox
         {
             var n = Math.Max(1, clauseNumber);
             if (n <= RampFlatClauses) return RampFirstPauseMs;
-            if (n >= RampFullClause) return 600;
+            if (n >= RampFullClause) return ClauseSplitter.PauseMs;
             var span = RampFullClause - RampFlatClauses;
             // Clause 3 gets 450 + 50 = 500 ms, clause 4 gets 450 + 100 = 550 ms.
             var climb = 150 * (n - RampFlatClauses) / (double)span;
-            return Math.Min(600, RampFirstPauseMs + (int)Math.Round(climb));
+            return Math.Min(ClauseSplitter.PauseMs, RampFirstPauseMs + (int)Math.Round(climb));
         }
 
         /// <summary>

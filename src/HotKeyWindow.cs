@@ -20,10 +20,10 @@ public sealed class HotKeyWindow : NativeWindow, IDisposable
     private const uint MOD_SHIFT = 0x0004;
     private const uint MOD_WIN = 0x0008;
     private const uint VK_SPACE = 0x20;
-    private const uint VK_U = (uint)'U';
-    private const uint VK_T = (uint)'T';
-    private const uint VK_L = (uint)'L';
-    private const uint VK_S = (uint)'S';
+    private const uint VK_U = 'U';
+    private const uint VK_T = 'T';
+    private const uint VK_L = 'L';
+    private const uint VK_S = 'S';
     /// <summary>
     /// These ids are local to this window's handle. RegisterHotKey, UnregisterHotKey and WndProc
     /// must all use the same value for each action.
@@ -64,7 +64,7 @@ public sealed class HotKeyWindow : NativeWindow, IDisposable
 
         // Registration failures are only recorded here, not thrown. Which failures block startup
         // is decided below, where only record and undo set RegistrationError.
-        bool ok = RegisterHotKey(Handle, HOTKEY_ID_RECORD, recMod, recVk);
+        bool recordOk = RegisterHotKey(Handle, HOTKEY_ID_RECORD, recMod, recVk);
         bool undoOk = RegisterHotKey(Handle, HOTKEY_ID_UNDO, undoMod, undoVk);
         bool noteOk = RegisterHotKey(Handle, HOTKEY_ID_NOTE, noteMod, noteVk);
         bool speakOk = RegisterHotKey(Handle, HOTKEY_ID_SPEAK, speakMod, speakVk);
@@ -86,8 +86,8 @@ public sealed class HotKeyWindow : NativeWindow, IDisposable
                 // The configured key already failed with these modifiers, so trying it again would
                 // only repeat that failure.
                 if (vk == teachVk) continue;
-                // This skips T and U, which are VK_T and VK_T + 1.
-                if (vk is >= VK_T and <= VK_T + 1) continue;   // taken for notes/undo
+                // This skips T and U, which are VK_T and VK_U.
+                if (vk is >= VK_T and <= VK_U) continue;   // taken for notes/undo
                 // This reuses HOTKEY_ID_TEACH, so WndProc needs no change for whichever fallback
                 // letter wins.
                 if (RegisterHotKey(Handle, HOTKEY_ID_TEACH, teachMod, vk))
@@ -104,10 +104,10 @@ public sealed class HotKeyWindow : NativeWindow, IDisposable
 
         // Only record and undo count as hard failures. Note, teach and speak just log a warning,
         // because each has another route.
-        if (!ok || !undoOk)
+        if (!recordOk || !undoOk)
         {
             // Name the hotkey that said no.
-            RegistrationError = !ok
+            RegistrationError = !recordOk
                 ? "hotkey busy: " + config.RecordingHotkey + " (is another dictation app running?)"
                 : "hotkey busy: " + config.UndoHotkey;
             Log.Error(RegistrationError);

@@ -38,7 +38,7 @@ public sealed class IndicDictationEngine : IDictationEngine, IDisposable
             string result = _ear.TranscribeAudio(audio, sampleRate);
             sw.Stop();
             Log.Info($"Indic ear ({_language}): {seconds:F2} s at {sampleRate} Hz" +
-                     (sampleRate == 16000 ? string.Empty : ", resampled to 16000 Hz") +
+                     (sampleRate == IndicFeatures.SampleRate ? string.Empty : ", resampled to 16000 Hz") +
                      (windows > 1 ? $", cut into {windows} windows of at most 30 s" : string.Empty) +
                      $"; {result.Length} chars in {sw.Elapsed.TotalSeconds:F2} s " +
                      $"({sw.Elapsed.TotalSeconds / Math.Max(seconds, 0.01):F2}x realtime).");

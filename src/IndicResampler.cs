@@ -25,7 +25,7 @@ public static class IndicResampler
         double ratio  = (double)inputRate / outputRate;
         // The cutoff is lowered by a fixed margin below Nyquist and then expressed per input
         // sample by dividing by the ratio.
-        double cutoff = (0.5 * Math.Min(1.0, (double)inputRate / outputRate) - 0.057291666666666664) / ratio;
+        double cutoff = (0.5 * Math.Min(1.0, ratio) - 0.057291666666666664) / ratio;
         // When downsampling, the kernel widens by the ratio so that it still spans 24 output
         // samples.
         double halfW  = HalfWidthOutputSamples * Math.Max(1.0, ratio);
@@ -42,18 +42,18 @@ public static class IndicResampler
             double center = m * ratio;
             int first = (int)Math.Floor(center) - lobe + 1;
             int last  = (int)Math.Floor(center) + lobe;
-            double num = 0, wsum = 0;
+            double weightedSum = 0, weightSum = 0;
             for (int n = first; n <= last; n++)
             {
                 if (n < 0 || n >= input.Length) continue;
                 double weight = KernelAt(table, halfW, center - n);
-                num += weight * input[n];
-                wsum += weight;
+                weightedSum += weight * input[n];
+                weightSum += weight;
             }
 
             // Dividing by the sum of the weights keeps the gain at 1 near the edges, where part of
             // the kernel falls outside the input.
-            output[m] = wsum == 0 ? 0f : (float)(num / wsum);
+            output[m] = weightSum == 0 ? 0f : (float)(weightedSum / weightSum);
         }
 
         return output;

@@ -573,7 +573,7 @@ public sealed class KannadaVoice : IDisposable
     /// The sampleRate parameter only labels the header, and the samples are not resampled. Speak
     /// output is always at TargetSampleRate.
     /// </summary>
-    public static void SaveWav(float[] samples, string filePath, int sampleRate = 24000)
+    public static void SaveWav(float[] samples, string filePath, int sampleRate = TargetSampleRate)
     {
         var directory = Path.GetDirectoryName(filePath);
         if (!string.IsNullOrEmpty(directory))

@@ -113,10 +113,10 @@ public sealed class ParakeetEar : IDisposable
     public string TranscribeAudio(float[] audio, int sampleRate)
     {
         // Chunk size and LogMel both assume 16 kHz, so every other rate is converted first.
-        var mono16 = sampleRate == 16_000 ? audio : IndicResampler.Resample(audio, sampleRate, 16_000);
+        var mono16 = sampleRate == IndicFeatures.SampleRate ? audio : IndicResampler.Resample(audio, sampleRate, IndicFeatures.SampleRate);
 
         if (mono16.Length <= MaxChunkSamples)
-            return Transcribe(IndicFeatures.LogMel(mono16, 16_000));
+            return Transcribe(IndicFeatures.LogMel(mono16, IndicFeatures.SampleRate));
 
         var all = new StringBuilder();
 
@@ -127,11 +127,11 @@ public sealed class ParakeetEar : IDisposable
             var length = Math.Min(MaxChunkSamples, mono16.Length - c);
             // 16 000 / 50 = 320 samples, which is 20 ms. Only the final chunk can be this short,
             // so break ends the loop.
-            if (length < 16_000 / 50) break;           // under 20 ms of audio, nothing said
+            if (length < IndicFeatures.SampleRate / 50) break;           // under 20 ms of audio, nothing said
             var piece = new float[length];
             Array.Copy(mono16, c, piece, 0, length);
 
-            var text = Transcribe(IndicFeatures.LogMel(piece, 16_000));
+            var text = Transcribe(IndicFeatures.LogMel(piece, IndicFeatures.SampleRate));
             // Skipping empty pieces keeps the join from producing double spaces.
             if (text.Length == 0) continue;
 
@@ -143,8 +143,8 @@ public sealed class ParakeetEar : IDisposable
 
     public string Transcribe(MelSpectrogram mel)
     {
-        if (mel.Bins != 80)
-            throw new ArgumentException($"mel has {mel.Bins} bins, the model wants {80}");
+        if (mel.Bins != IndicFeatures.MelBins)
+            throw new ArgumentException($"mel has {mel.Bins} bins, the model wants {IndicFeatures.MelBins}");
 
         // mel.Data must hold exactly Bins × Frames values, one row per bin.
         var feats = new DenseTensor<float>(mel.Data, new[] { 1, mel.Bins, mel.Frames });

@@ -302,10 +302,10 @@ public sealed class SpeakController : IDisposable
             }
 
             // Both the duration and playback assume the synthesised audio is mono at 24 kHz.
-            double durationSeconds = samples.Length / 24000d;
+            double durationSeconds = samples.Length / (double)KannadaVoice.TargetSampleRate;
             bool complete = _customPlayer != null
-                ? _customPlayer(samples, 24000, ct)
-                : PlaySamplesInMemory(samples, 24000, ct);
+                ? _customPlayer(samples, KannadaVoice.TargetSampleRate, ct)
+                : PlaySamplesInMemory(samples, KannadaVoice.TargetSampleRate, ct);
 
             if (complete && !ct.IsCancellationRequested)
                 Log.Info($"SPEAK: stop (finished) lang={targetLang} voice={voiceLang}/{voice} duration={durationSeconds:F2}s");

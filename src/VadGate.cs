@@ -31,10 +31,10 @@ public sealed class VadGate : IDisposable
     /// <summary>
     /// 200 ms * 16000 / 1000 = 3200 samples; the post pad is likewise 4800 samples.
     /// </summary>
-    private const int PrePadSamples = PrePadMs * 16000 / 1000;
-    private const int PostPadSamples = PostPadMs * 16000 / 1000;
+    private const int PrePadSamples = PrePadMs * SampleRate / 1000;
+    private const int PostPadSamples = PostPadMs * SampleRate / 1000;
     private static readonly DenseTensor<long> SampleRateTensor =
-        new(new long[] { 16000 }, [], false);
+        new(new long[] { SampleRate }, [], false);
 
     private static readonly int[] InputDims = [1, FrameSamples + ContextSamples];
     private static readonly int[] StateDims = [2, 1, 128];
@@ -86,13 +86,13 @@ public sealed class VadGate : IDisposable
         var clock = Stopwatch.StartNew();
         // Fewer than one sample counts as silence and returns an empty result without touching the
         // model.
-        if (pcm is null || pcm.Length < 2)
+        if (pcm is null || pcm.Length < BytesPerSample)
         {
             clock.Stop();
             return new VadGateResult(true, Array.Empty<byte>(), 0, 0, 0, clock.Elapsed.TotalMilliseconds);
         }
 
-        int samples = pcm.Length / 2;
+        int samples = pcm.Length / BytesPerSample;
         int originalMs = (int)Math.Round(samples * 1000.0 / SampleRate);
         // Round up so a partial last frame is still classified; 1000 samples give 2 frames.
         int frameCount = (samples + FrameSamples - 1) / FrameSamples;
@@ -173,16 +173,16 @@ public sealed class VadGate : IDisposable
             while (i < frameCount && isSpeech[i]) i++;
             int runEnd = i;
             // Pad each run by 3200 samples before and 4800 after, clamped to the clip bounds.
-            int padded = Math.Max(0, runStart * FrameSamples - PrePadSamples);
+            int paddedStart = Math.Max(0, runStart * FrameSamples - PrePadSamples);
             int paddedEnd = Math.Min(samples, runEnd * FrameSamples + PostPadSamples);
             // Runs whose padded start touches or overlaps the previous range are merged, so no
             // sample is copied twice and ranges stay ordered.
-            if (ranges.Count > 0 && padded <= ranges[^1].EndExclusive)
+            if (ranges.Count > 0 && paddedStart <= ranges[^1].EndExclusive)
             {
                 var previous = ranges[^1];
                 ranges[^1] = (previous.Start, Math.Max(previous.EndExclusive, paddedEnd));
             }
-            else ranges.Add((padded, paddedEnd));
+            else ranges.Add((paddedStart, paddedEnd));
         }
 
         int totalSamples = 0;
