@@ -61,8 +61,7 @@ public sealed class Config
 
     private static string DefaultModelPath()
     {
-        string model = Path.Combine(AppContext.BaseDirectory, "models", "ggml-tiny.en.bin");
-        return model;
+        return Path.Combine(AppContext.BaseDirectory, "models", "ggml-tiny.en.bin");
     }
 
     private static string DefaultTranslationModelPath() =>
@@ -106,8 +105,7 @@ public sealed class Config
     {
         get
         {
-            string w = ResolvedFastModelPath();
-            string dir = Path.GetDirectoryName(w) ?? string.Empty;
+            string dir = Path.GetDirectoryName(ResolvedFastModelPath()) ?? string.Empty;
             return dir.Length > 0 ? dir : Path.Combine(AppContext.BaseDirectory, "models");
         }
     }
@@ -248,9 +246,9 @@ public sealed class Config
     public static bool IsIndicLanguage(string? code)
     {
         string normalised = NormaliseLanguage(code);
-        foreach (var (Code, English) in IndicLanguages)
+        foreach (var (languageCode, _) in IndicLanguages)
         {
-            if (Code == normalised)
+            if (languageCode == normalised)
             {
                 return true;
             }
@@ -265,11 +263,11 @@ public sealed class Config
         {
             return "English";
         }
-        foreach (var (Code, English) in IndicLanguages)
+        foreach (var (languageCode, englishName) in IndicLanguages)
         {
-            if (Code == normalised)
+            if (languageCode == normalised)
             {
-                return English;
+                return englishName;
             }
         }
         return normalised;

@@ -52,11 +52,11 @@ public static class CorrectionLearning
         {
             return new Outcome { Ok = false, Sentence = StaleRecordSentence, LogLine = $"teach: refused, the last dictation is {(nowUtc - record.Utc).TotalMinutes:F0} min old." };
         }
-        FieldRead read0;
+        FieldRead fieldRead;
         try
         {
             // A throwing reader is reported like an unreadable field.
-            read0 = read();
+            fieldRead = read();
         }
         catch (Exception ex)
         {
@@ -64,24 +64,24 @@ public static class CorrectionLearning
         }
         // A password read also has Ok false, so Private must be checked first to get its own
         // sentence.
-        if (read0.Private)
+        if (fieldRead.Private)
         {
-            return new Outcome { Ok = false, Sentence = PrivateSentence, LogLine = $"teach: refused, the focused control is a password box ({read0.Where})." };
+            return new Outcome { Ok = false, Sentence = PrivateSentence, LogLine = $"teach: refused, the focused control is a password box ({fieldRead.Where})." };
         }
-        if (!read0.Ok)
+        if (!fieldRead.Ok)
         {
-            return new Outcome { Ok = false, Sentence = UnreadableSentence, LogLine = $"teach: no text from {record.Process} (read {read0.Failure} on {read0.Where}) in {read0.Millis} ms; nothing was read." };
+            return new Outcome { Ok = false, Sentence = UnreadableSentence, LogLine = $"teach: no text from {record.Process} (read {fieldRead.Failure} on {fieldRead.Where}) in {fieldRead.Millis} ms; nothing was read." };
         }
         // Only the part of the field that matches the delivery is compared, so other text in the
         // field never yields pairs.
-        if (!WordDiff.TryLocate(read0.Text, record.Text, out string segment))
+        if (!WordDiff.TryLocate(fieldRead.Text, record.Text, out string segment))
         {
-            return new Outcome { Ok = false, Sentence = NotFoundSentence, LogLine = $"teach: the delivered text was not found in {record.Process} ({record.Text.Length} delivered chars, {read0.Text.Length} field chars)." };
+            return new Outcome { Ok = false, Sentence = NotFoundSentence, LogLine = $"teach: the delivered text was not found in {record.Process} ({record.Text.Length} delivered chars, {fieldRead.Text.Length} field chars)." };
         }
         List<CorrectionPair> pairs = WordDiff.Replacements(record.Text, segment);
         if (pairs.Count == 0)
         {
-            return new Outcome { Ok = false, Sentence = NoWordSentence, LogLine = $"teach: no word replacement in {record.Process} ({record.Text.Length} delivered chars, {read0.Text.Length} field chars{(read0.FromSelection ? ", selection only" : string.Empty)}); nothing was written." };
+            return new Outcome { Ok = false, Sentence = NoWordSentence, LogLine = $"teach: no word replacement in {record.Process} ({record.Text.Length} delivered chars, {fieldRead.Text.Length} field chars{(fieldRead.FromSelection ? ", selection only" : string.Empty)}); nothing was written." };
         }
         List<TeachResult> results = new();
         int promoted = 0;
@@ -111,7 +111,7 @@ public static class CorrectionLearning
         }
         string sentence = Compose(results);
         string logLine = $"teach: {results.Count} replacement(s) from {record.Process}, {promoted} promoted" +
-                         $"{(string.IsNullOrEmpty(read0.Where) ? string.Empty : ", read " + read0.Where)}, {read0.Text.Length} field chars{(read0.FromSelection ? " (selection)" : string.Empty)}, read in {read0.Millis} ms" +
+                         $"{(string.IsNullOrEmpty(fieldRead.Where) ? string.Empty : ", read " + fieldRead.Where)}, {fieldRead.Text.Length} field chars{(fieldRead.FromSelection ? " (selection)" : string.Empty)}, read in {fieldRead.Millis} ms" +
                          $"{(promoted > 0 ? $", vocabulary prompt {promptBefore} -> {promptAfter} chars" : string.Empty)}.";
         return new Outcome
         {

@@ -39,7 +39,7 @@ public sealed class IndicBpeTokenizer
     /// Replacement offsets index into this pool from its start, which is the byte just after the
     /// unit array.
     /// </summary>
-    private readonly byte[] _rest;                       // the NUL-terminated string pool
+    private readonly byte[] _stringPool;                       // the NUL-terminated string pool
     private readonly bool _stripRight;                   // the "Strip" after it
     private readonly bool _collapseSpaces;               // the " {2,}" -> "▁" Replace
     private readonly int _eosId;
@@ -68,12 +68,12 @@ public sealed class IndicBpeTokenizer
 
         // Charsmap layout: a 4-byte little-endian byte count N, then N bytes of uint units, then
         // the string pool. Load has already checked that N > 0, N % 4 == 0 and 4 + N <= length.
-        int unitCount = BinaryPrimitives.ReadInt32LittleEndian(charsmap);
+        int unitBytes = BinaryPrimitives.ReadInt32LittleEndian(charsmap);
         // N is a byte count, so N = 1024 gives 256 units.
-        _units = new uint[unitCount / sizeof(uint)];
-        Buffer.BlockCopy(charsmap, sizeof(int), _units, 0, unitCount);
-        _rest = new byte[charsmap.Length - sizeof(int) - unitCount];
-        Buffer.BlockCopy(charsmap, sizeof(int) + unitCount, _rest, 0, _rest.Length);
+        _units = new uint[unitBytes / sizeof(uint)];
+        Buffer.BlockCopy(charsmap, sizeof(int), _units, 0, unitBytes);
+        _stringPool = new byte[charsmap.Length - sizeof(int) - unitBytes];
+        Buffer.BlockCopy(charsmap, sizeof(int) + unitBytes, _stringPool, 0, _stringPool.Length);
         _stripRight = stripRight;
         _collapseSpaces = collapseSpaces;
     }
@@ -436,7 +436,7 @@ public sealed class IndicBpeTokenizer
             b ^= Offset(unit);
 
             // A leaf is recorded but the walk goes on, so a longer match found later replaces it.
-            if ((unit >>> 8 & 1U) != 0 && (uint)b < (uint)_units.Length)
+            if ((unit >> 8 & 1U) != 0 && (uint)b < (uint)_units.Length)
             {
                 matched = i - start + 1;
                 // The leaf value is an offset into the string pool, with bit 31 cleared.
@@ -449,9 +449,9 @@ public sealed class IndicBpeTokenizer
 
     private static int Offset(uint unit)
     {
-        // Bit 9 set gives a shift of 512 >>> 6 = 8, so the offset is multiplied by 256. For
+        // Bit 9 set gives a shift of 512 >> 6 = 8, so the offset is multiplied by 256. For
         // example, the upper bits equal to 3 give 768.
-        return (int)(unit >>> 10 << (int)((unit & (1U << 9)) >>> 6));
+        return (int)(unit >> 10 << (int)((unit & (1U << 9)) >> 6));
     }
 
     /// <summary>
@@ -465,8 +465,8 @@ public sealed class IndicBpeTokenizer
             return cached;
 
         int end = value;
-        while (end < _rest.Length && _rest[end] != 0) end++;
-        string text = Encoding.UTF8.GetString(_rest, value, end - value);
+        while (end < _stringPool.Length && _stringPool[end] != 0) end++;
+        string text = Encoding.UTF8.GetString(_stringPool, value, end - value);
         _replacements[value] = text;
         return text;
     }

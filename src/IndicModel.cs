@@ -189,7 +189,7 @@ public static class IndicFeatures
         // more samples.
         if (frames < 2) throw new ArgumentException($"{audio.Length} samples give {frames} frame; a sample std needs 2");
 
-        float[] logMel = new float[MelBins * frames];
+        float[] melPower = new float[MelBins * frames];
         double[] real = new double[FftSize];
         double[] imag = new double[FftSize];
         double[] power = new double[RfftBins];
@@ -222,11 +222,11 @@ public static class IndicFeatures
                 for (int k = 0; k < RfftBins; k++)
                     acc += MelBank[binBase + k] * power[k];
                 // This stores linear mel power; the log is applied in Normalise.
-                logMel[bin * frames + frame] = (float)acc;
+                melPower[bin * frames + frame] = (float)acc;
             }
         }
 
-        return Normalise(logMel, frames);
+        return Normalise(melPower, frames);
     }
 
     /// <summary>
@@ -246,16 +246,16 @@ public static class IndicFeatures
             double sum = 0;
             for (int frame = 0; frame < frames; frame++) sum += logMel[row + frame];
             double mean = sum / frames;
-            double var = 0;
+            double sumSquares = 0;
             for (int frame = 0; frame < frames; frame++)
             {
                 double d = logMel[row + frame] - mean;
-                var += d * d;
+                sumSquares += d * d;
             }
 
             // This is the sample standard deviation, dividing by frames - 1; StdEpsilon keeps a
             // constant bin from dividing by zero.
-            double std = Math.Sqrt(var / (frames - 1));
+            double std = Math.Sqrt(sumSquares / (frames - 1));
             for (int frame = 0; frame < frames; frame++)
                 output[row + frame] = (float)((logMel[row + frame] - mean) / (std + StdEpsilon));
         }

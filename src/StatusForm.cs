@@ -234,9 +234,9 @@ public sealed class StatusForm : Form
                 if (state == "done")
                 {
                     _animStep = 1;
-                    if (Glyphs.DoneFrame(1) is { } f0)
+                    if (Glyphs.DoneFrame(1) is { } firstFrame)
                     {
-                        SetGlyph(f0);
+                        SetGlyph(firstFrame);
                     }
                     _animTimer.Start();
                 }
