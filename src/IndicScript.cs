@@ -142,31 +142,31 @@ public static class IndicScript
     /// <summary>Kannada code points that do not map by plain offset to Devanagari.</summary>
     static readonly Dictionary<int, string> SingleExceptions = new()
     {
-        [3200] = "ಀ", [3204] = "಄", [3213] = "\u0C8D", [3217] = "\u0C91", [3241] = "\u0CA9",
-        [3252] = "\u0CB4", [3258] = "\u0CBA", [3259] = "\u0CBB", [3260] = "಼", [3269] = "\u0CC5",
-        [3273] = "\u0CC9", [3278] = "\u0CCE", [3279] = "\u0CCF", [3280] = "\u0CD0", [3281] = "\u0CD1",
-        [3282] = "\u0CD2", [3283] = "\u0CD3", [3284] = "\u0CD4", [3285] = "ೕ", [3286] = "ೖ",
-        [3287] = "\u0CD7", [3288] = "\u0CD8", [3289] = "\u0CD9", [3290] = "\u0CDA", [3291] = "\u0CDB",
-        [3292] = "श्री", [3293] = "न्", [3294] = "ऴ", [3295] = "\u0CDF", [3300] = "\u0CE4",
-        [3301] = "\u0CE5", [3312] = "\u0CF0", [3313] = "ᳵ", [3314] = "ᳶ", [3315] = "ೳ",
-        [3316] = "\u0CF4", [3317] = "\u0CF5", [3318] = "\u0CF6", [3319] = "\u0CF7", [3320] = "\u0CF8",
-        [3321] = "\u0CF9", [3322] = "\u0CFA", [3323] = "\u0CFB", [3324] = "\u0CFC", [3325] = "\u0CFD",
-        [3326] = "\u0CFE", [3327] = "\u0CFF",
+        [0x0C80] = "\u0C80", [0x0C84] = "\u0C84", [0x0C8D] = "\u0C8D", [0x0C91] = "\u0C91", [0x0CA9] = "\u0CA9",
+        [0x0CB4] = "\u0CB4", [0x0CBA] = "\u0CBA", [0x0CBB] = "\u0CBB", [0x0CBC] = "\u0CBC", [0x0CC5] = "\u0CC5",
+        [0x0CC9] = "\u0CC9", [0x0CCE] = "\u0CCE", [0x0CCF] = "\u0CCF", [0x0CD0] = "\u0CD0", [0x0CD1] = "\u0CD1",
+        [0x0CD2] = "\u0CD2", [0x0CD3] = "\u0CD3", [0x0CD4] = "\u0CD4", [0x0CD5] = "\u0CD5", [0x0CD6] = "\u0CD6",
+        [0x0CD7] = "\u0CD7", [0x0CD8] = "\u0CD8", [0x0CD9] = "\u0CD9", [0x0CDA] = "\u0CDA", [0x0CDB] = "\u0CDB",
+        [0x0CDC] = "श्री", [0x0CDD] = "न्", [0x0CDE] = "ऴ", [0x0CDF] = "\u0CDF", [0x0CE4] = "\u0CE4",
+        [0x0CE5] = "\u0CE5", [0x0CF0] = "\u0CF0", [0x0CF1] = "ᳵ", [0x0CF2] = "ᳶ", [0x0CF3] = "\u0CF3",
+        [0x0CF4] = "\u0CF4", [0x0CF5] = "\u0CF5", [0x0CF6] = "\u0CF6", [0x0CF7] = "\u0CF7", [0x0CF8] = "\u0CF8",
+        [0x0CF9] = "\u0CF9", [0x0CFA] = "\u0CFA", [0x0CFB] = "\u0CFB", [0x0CFC] = "\u0CFC", [0x0CFD] = "\u0CFD",
+        [0x0CFE] = "\u0CFE", [0x0CFF] = "\u0CFF",
     };
 
     /// <summary>Two Kannada code units, high one in the upper 16 bits, that map to one Devanagari letter.</summary>
     static readonly Dictionary<int, string> PairRules = new()
     {
-        [210963586] = "ॐ",
-        [211094716] = "क़",
-        [211160252] = "ख़",
-        [211225788] = "ग़",
-        [211553468] = "ज़",
-        [211881148] = "ड़",
-        [211946684] = "ढ़",
-        [212339900] = "ऩ",
-        [212536508] = "फ़",
-        [212798652] = "य़",
-        [213388476] = "ज़",
+        [0x0C930C82] = "ॐ",
+        [0x0C950CBC] = "क़",
+        [0x0C960CBC] = "ख़",
+        [0x0C970CBC] = "ग़",
+        [0x0C9C0CBC] = "ज़",
+        [0x0CA10CBC] = "ड़",
+        [0x0CA20CBC] = "ढ़",
+        [0x0CA80CBC] = "ऩ",
+        [0x0CAB0CBC] = "फ़",
+        [0x0CAF0CBC] = "य़",
+        [0x0CB80CBC] = "ज़",
     };
 }
