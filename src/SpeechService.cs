@@ -39,7 +39,7 @@ namespace SottoVox
         private WhisperFactory? _factory;
         private WhisperProcessor? _processor;
         private IndicDictationEngine? _indic; // the Indic ear (set while an Indic language is active)
-        private ParakeetEar? _parakeet; // the Parakeet-TDT-v4 EN ear (the default EN fast ear)
+        private ParakeetEar? _parakeet; // the Parakeet-CTC EN ear (the default EN fast ear)
         private VadGate? _vadGate;
         /// <summary>
         /// Number of transcriptions between their snapshot and their finally. It is changed only
@@ -601,8 +601,6 @@ namespace SottoVox
                 audioToDecode = gatedStream;
             }
 
-            object engineLock = _switchSync;
-            bool engineLockTaken = false;
             try
             {
                 // Snapshot the engine handle under the switch lock, so a
@@ -613,8 +611,7 @@ namespace SottoVox
                 ParakeetEar? parakeet;
                 string activeLanguage;
                 string modelName;
-                Monitor.Enter(engineLock, ref engineLockTaken);
-                try
+                lock (_switchSync)
                 {
                     // The count is raised inside the switch lock, before the handles are read. A
                     // switch that takes the lock afterwards sees IsTranscribing and refuses. A
@@ -626,11 +623,6 @@ namespace SottoVox
                     parakeet = _parakeet;
                     activeLanguage = Language;
                     modelName = ModelFileName(ModelFilePath);
-                }
-                finally
-                {
-                    if (engineLockTaken)
-                        Monitor.Exit(engineLock);
                 }
 
                 DecodeRoute route = SelectDecodeRoute(activeLanguage);
@@ -659,7 +651,7 @@ namespace SottoVox
                 }
                 else if (parakeet != null && _config.WantsParakeet)
                 {
-                    // Fast EN = Parakeet-TDT-v4, decoded on a pool thread.
+                    // Fast EN = Parakeet-CTC, decoded on a pool thread.
                     float[] pcm = IndicFeatures.ReadWavMono(audioToDecode, out int pcmRate);
                     // The token only stops the pool task before it starts. TranscribeAudio itself
                     // takes no token.

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using Whisper.net;
-using WhisperProcessor = Whisper.net.WhisperProcessor;
 
 namespace SottoVox;
 
