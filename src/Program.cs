@@ -125,7 +125,7 @@ internal sealed class TrayApplication : ApplicationContext
         _tray.ShowBalloonTip(MessageHideMs, "SottoVox", text, ToolTipIcon.Info);
     }
 
-    // ---- Dictation (job 1) ------------------------------------------------------------------
+    // ---- Dictation --------------------------------------------------------------------------
 
     internal void ToggleDictation()
     {
@@ -306,7 +306,7 @@ internal sealed class TrayApplication : ApplicationContext
         return DeliveryOutcome.Pasted;
     }
 
-    // ---- Voice undo (job 2) -----------------------------------------------------------------
+    // ---- Voice undo -------------------------------------------------------------------------
 
     private void VoiceUndo()
     {
@@ -317,7 +317,7 @@ internal sealed class TrayApplication : ApplicationContext
         TextInjector.Undo();
     }
 
-    // ---- Voice note (job 3) -----------------------------------------------------------------
+    // ---- Voice note -------------------------------------------------------------------------
 
     private void ToggleNote()
     {
@@ -401,7 +401,7 @@ internal sealed class TrayApplication : ApplicationContext
         }
     }
 
-    // ---- Teach the last correction (job 4) --------------------------------------------------
+    // ---- Teach the last correction ----------------------------------------------------------
 
     private async void TeachLastCorrection()
     {
@@ -437,7 +437,7 @@ internal sealed class TrayApplication : ApplicationContext
         return CorrectionLearning.Run(_record, _store, () => reading.GetAwaiter().GetResult(), DateTime.UtcNow);
     }
 
-    // ---- Listening quality and the settings card (jobs 6 and 7) -----------------------------
+    // ---- Listening quality and the settings card --------------------------------------------
 
     private void OpenListeningQuality(bool isFirstRun)
     {
