@@ -39,7 +39,7 @@ public sealed class IndicBpeTokenizer
     /// Replacement offsets index into this pool from its start, which is the byte just after the
     /// unit array.
     /// </summary>
-    private readonly byte[] _stringPool;                       // the NUL-terminated string pool
+    private readonly byte[] _stringPool;                 // the NUL-terminated string pool
     private readonly bool _stripRight;                   // the "Strip" after it
     private readonly bool _collapseSpaces;               // the " {2,}" -> "▁" Replace
     private readonly int _eosId;
